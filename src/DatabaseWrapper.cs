@@ -521,6 +521,7 @@ namespace TELTATRO.SqlKit
         throw new ApplicationException(S.Get(5, "No instances of SQL Server could be found for attaching the database"));
       var inst = instances[0];
       var wrapper = new ServerRawSqlWrapper(inst.ServerName);
+      wrapper.Connect();
       // The files are attached only when no database of that name exists on the first local
       // instance.
       if (!wrapper.GetDatabaseList().Contains(dbName))

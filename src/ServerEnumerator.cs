@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
+using Registry = Microsoft.Win32.Registry;
 
 using TELTATRO.CoreKit;
 

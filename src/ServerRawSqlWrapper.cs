@@ -8,6 +8,7 @@ using System.Data.Sql;
 using System.Data;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using Registry = Microsoft.Win32.Registry;
 using System.Data.Common;
 
 namespace TELTATRO.SqlKit 
