@@ -55,10 +55,13 @@ namespace SqlServerStandIn
           int n = reader.FieldCount;
           var names = new string[n];
           var declared = new ColType?[n];
+          var scales = new int[n];
           for (int i = 0; i < n; i++)
           {
             names[i] = reader.GetName(i);
             declared[i] = TypeOf(reader.GetDataTypeName(i));
+            var scale = System.Text.RegularExpressions.Regex.Match(reader.GetDataTypeName(i) ?? "", @",\s*(\d+)\s*\)");
+            scales[i] = declared[i] == ColType.Decimal && scale.Success ? int.Parse(scale.Groups[1].Value) : -1;
           }
           var rows = new List<object[]>();
           while (reader.Read())
@@ -73,7 +76,11 @@ namespace SqlServerStandIn
           {
             types[i] = declared[i] ?? Infer(rows.Select(r => r[i]));
             foreach (var row in rows)
+            {
               row[i] = FromSqlite(row[i], types[i]);
+              if (scales[i] >= 0 && row[i] is decimal)
+                row[i] = decimal.Round((decimal)row[i], scales[i]) + new decimal(0, 0, 0, false, (byte)scales[i]);
+            }
           }
           return Tuple.Create(names, types, rows, (long)rows.Count);
         }
