@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using TELTATRO.SqlKit.Extensions;
 using Xunit;
 
@@ -59,8 +61,29 @@ namespace TELTATRO.SqlKit.Tests
       Assert.Equal("a_b?", SqlHelpers.WildcardToSqlLike("a_b?"));
     }
 
+    /// <summary>
+    /// An IDbCommand that is not a DbCommand; its reader reads the table given.
+    /// </summary>
+    class ReaderCommand : RealProxy
+    {
+      readonly DataTable mTable;
+
+      public ReaderCommand(DataTable table)
+        : base(typeof(IDbCommand))
+      {
+        mTable = table;
+      }
+
+      public override IMessage Invoke(IMessage msg)
+      {
+        var call = (IMethodCallMessage)msg;
+        object result = call.MethodName == "ExecuteReader" ? mTable.CreateDataReader() : null;
+        return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+      }
+    }
+
     [Fact]
-    public void LoadWithoutConstraintsCopiesColumnsAndRows()
+    public void LoadsAnyReaderWithoutConstraints()
     {
       var source = new DataTable("t");
       source.Columns.Add("id", typeof(int));
@@ -68,13 +91,15 @@ namespace TELTATRO.SqlKit.Tests
       source.PrimaryKey = new[] { source.Columns["id"] };
       source.Rows.Add(1, "Ann");
       source.Rows.Add(2, null);
-      var table = new DataTable();
-      table.LoadWithoutConstraints(source.CreateDataReader());
+      var command = (IDbCommand)new ReaderCommand(source).GetTransparentProxy();
+      var table = command.ExecuteDataTable("Named");
+      Assert.Equal("Named", table.TableName);
       Assert.Equal(2, table.Rows.Count);
       Assert.Equal(typeof(int), table.Columns["id"].DataType);
       Assert.Empty(table.PrimaryKey);
       Assert.Equal("Ann", table.Rows[0]["name"]);
       Assert.Equal(DBNull.Value, table.Rows[1]["name"]);
+      table.Rows.Add(1, "again");
     }
 
     [Fact]
@@ -86,6 +111,19 @@ namespace TELTATRO.SqlKit.Tests
         Assert.Equal("Not connected", e.Message);
       }
       Assert.Equal("text", CoreKit.StringManager.Get(new CoreKit.StringList("de fr", ' ', false), typeof(SqlHelpers), 3, "text"));
+      var culture = System.Threading.Thread.CurrentThread.CurrentUICulture;
+      System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("de-DE");
+      try
+      {
+        Assert.Equal("Nicht verbunden", CoreKit.StringManager.Get(typeof(ValueTests), 3, "Not connected"));
+        Assert.Equal("not in the table", CoreKit.StringManager.GetSL(typeof(ValueTests), 4, "not in the table"));
+      }
+      finally
+      {
+        System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
+      }
+      Assert.Equal("Not connected", CoreKit.StringManager.Get(typeof(ValueTests), 3, "Not connected"));
+      Assert.Equal("Nicht verbunden", CoreKit.StringManager.Get(new CoreKit.StringList("fr de", ' ', false), typeof(ValueTests), 3, "Not connected"));
     }
   }
 }

@@ -33,23 +33,7 @@ INSERT OR IGNORE INTO __config VALUES ('user instances enabled', 0, 1, 0, 0);", 
     public static List<object[]> Run(string sql, params object[] parameters)
     {
       lock (smLock)
-      {
-        using (var cmd = smMaster.CreateCommand())
-        {
-          cmd.CommandText = sql;
-          for (int i = 0; i + 1 < parameters.Length; i += 2)
-            cmd.Parameters.Add(new SqliteParameter((string)parameters[i], parameters[i + 1]));
-          var rows = new List<object[]>();
-          using (var reader = cmd.ExecuteReader())
-            while (reader.Read())
-            {
-              var row = new object[reader.FieldCount];
-              reader.GetValues(row);
-              rows.Add(row);
-            }
-          return rows;
-        }
-      }
+        return SqlSession.Rows(smMaster, sql, parameters);
     }
 
     public static string Normalize(string path)

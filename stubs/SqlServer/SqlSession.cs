@@ -593,7 +593,15 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
 
     List<object[]> Rows(string sql, params object[] parameters)
     {
-      using (var cmd = mDb.CreateCommand())
+      return Rows(mDb, sql, parameters);
+    }
+
+    /// <summary>
+    /// Runs SQL on a SQLite connection; name/value pairs are its parameters. Returns the rows.
+    /// </summary>
+    public static List<object[]> Rows(SqliteConnection connection, string sql, params object[] parameters)
+    {
+      using (var cmd = connection.CreateCommand())
       {
         cmd.CommandText = sql;
         for (int i = 0; i + 1 < parameters.Length; i += 2)
