@@ -293,8 +293,6 @@ namespace SqlServerStandIn
           text = "'" + x.Text.Replace("'", "''") + "'";
         else if (x.Kind == 'p' && x.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
           text = mLastIdentity is DBNull ? "NULL" : Convert.ToString(mLastIdentity, Invariant);
-        else if (x.Is("MAX") && i > 0 && t[i - 1].IsSymbol("(") && i + 1 < t.Count && t[i + 1].IsSymbol(")"))
-          text = "2147483647";
         else
           text = x.Text;
         if (sb.Length > 0 && !(x.Kind == 'o' && (x.Text == "," || x.Text == ")" || x.Text == ".")))
@@ -372,7 +370,7 @@ namespace SqlServerStandIn
         case "ISNULL":
           return "ifnull(" + string.Join(", ", args) + ")";
         default:
-          return name + "(" + string.Join(", ", args) + ")";
+          return name + "(" + string.Join(", ", args.Select(a => a.Equals("MAX", StringComparison.OrdinalIgnoreCase) ? "2147483647" : a)) + ")";
       }
     }
 
