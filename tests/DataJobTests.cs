@@ -165,7 +165,7 @@ namespace TELTATRO.SqlKit.Tests
         Assert.Equal(2, server.ExecuteSqlScalar("SELECT COUNT(*) FROM [" + db + "].dbo.Items"));
       }
       var context = new ExecContext();
-      using (var nowhere = new ServerRawSqlWrapper(@"127.0.0.1,1") { Timeout = 1, ExecContext = context })
+      using (var nowhere = new ServerRawSqlWrapper("localhost,1") { Timeout = 1, ExecContext = context })
         Assert.False(nowhere.TryConnect());
       Assert.NotNull(context.LastException);
     }
