@@ -133,16 +133,8 @@ namespace SqlServerStandIn
       var v0 = present[0];
       if (v0 is long || v0 is int)
         return present.All(v => Convert.ToInt64(v) >= int.MinValue && Convert.ToInt64(v) <= int.MaxValue) ? ColType.Int : ColType.BigInt;
-      if (v0 is double || v0 is float)
+      if (v0 is double)
         return ColType.Float;
-      if (v0 is decimal)
-        return ColType.Decimal;
-      if (v0 is bool)
-        return ColType.Bit;
-      if (v0 is DateTime)
-        return ColType.DateTime;
-      if (v0 is Guid)
-        return ColType.Guid;
       if (v0 is byte[])
         return ColType.Binary;
       return ColType.String;
