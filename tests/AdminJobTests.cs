@@ -10,12 +10,6 @@ namespace TELTATRO.SqlKit.Tests
 {
   public class AdminJobTests
   {
-    static string NewFolder()
-    {
-      string folder = Path.Combine(Path.GetTempPath(), "sqlkit-" + Guid.NewGuid().ToString("N"));
-      return folder;
-    }
-
     static ServerRawSqlWrapper Connected()
     {
       var server = new ServerRawSqlWrapper(Server.Name);
@@ -26,7 +20,7 @@ namespace TELTATRO.SqlKit.Tests
     [Fact]
     public void CreatesDatabasesInAFolderOrTheDefaultOne()
     {
-      string folder = NewFolder();
+      string folder = Server.NewFolder();
       using (var server = Connected())
       {
         Assert.Equal(Environment.GetEnvironmentVariable("SQLKIT_DATA") + "/", server.GetDefaultDataPath().ToFileSystemPath());
@@ -45,12 +39,8 @@ namespace TELTATRO.SqlKit.Tests
     [Fact]
     public void OpensADatabaseFromItsFile()
     {
-      string folder = NewFolder();
-      using (var server = Connected())
-      {
-        server.CreateDatabase("ByFile", new Url(folder));
-        server.ExecuteSqlNonQuery("USE [ByFile]\nGO\n" + Server.ItemsTable);
-      }
+      string folder = Server.NewFolder();
+      Server.CreateDatabase("ByFile", folder);
       var mdf = new Url(Path.Combine(folder, "ByFile.mdf"));
       using (var wrapper = new DatabaseWrapper(Server.Name, mdf) { UserInstance = false })
       {
@@ -89,11 +79,10 @@ namespace TELTATRO.SqlKit.Tests
     [Fact]
     public void DetachesAndAttachesDatabaseFiles()
     {
-      string folder = NewFolder();
+      string folder = Server.NewFolder();
+      Server.CreateDatabase("Moved", folder, Server.ItemsTable + "\nINSERT INTO Items (Name) VALUES ('kept')");
       using (var server = Connected())
       {
-        server.CreateDatabase("Moved", new Url(folder));
-        server.ExecuteSqlNonQuery("USE [Moved]\nGO\n" + Server.ItemsTable + "\nINSERT INTO Items (Name) VALUES ('kept')");
         server.DetachDatabase("Moved");
         Assert.False(server.CheckDatabaseExists("Moved"));
         Assert.True(File.Exists(Path.Combine(folder, "Moved.mdf")));
@@ -146,7 +135,7 @@ namespace TELTATRO.SqlKit.Tests
     public void BacksUpDatabases()
     {
       string db = Server.NewDatabase();
-      string folder = NewFolder();
+      string folder = Server.NewFolder();
       new SqlBackupController { DatabaseName = db, ServerName = Server.Name, BackupPath = new Url(folder) }.BackupDatabase();
       Assert.True(File.Exists(Path.Combine(folder, db + ".bak")));
       Assert.True(File.Exists(Path.Combine(folder, db + "Log.bak")));

@@ -59,13 +59,8 @@ namespace TELTATRO.SqlKit.Tests
     [Fact]
     public void OpensTheDatabaseNamedInASettingsDocument()
     {
-      string folder = Path.Combine(Path.GetTempPath(), "sqlkit-" + Guid.NewGuid().ToString("N"));
-      using (var server = new ServerRawSqlWrapper(Server.Name))
-      {
-        server.Connect();
-        server.CreateDatabase("Settings", new Url(folder));
-        server.ExecuteSqlNonQuery("USE [Settings]\nGO\n" + Server.ItemsTable);
-      }
+      string folder = Server.NewFolder();
+      Server.CreateDatabase("Settings", folder);
       string file = Path.Combine(folder, "settings.xml");
       File.WriteAllText(file, "<Settings Database=\"Settings.mdf\" />");
       var doc = new XmlDocument();
@@ -82,12 +77,11 @@ namespace TELTATRO.SqlKit.Tests
     [Fact]
     public void AttachesTheFilesOfAFolder()
     {
-      string folder = Path.Combine(Path.GetTempPath(), "sqlkit-" + Guid.NewGuid().ToString("N"));
+      string folder = Server.NewFolder();
+      Server.CreateDatabase("Shop", folder, Server.ItemsTable + "\nINSERT INTO Items (Name) VALUES ('kept')");
       using (var server = new ServerRawSqlWrapper(Server.Name))
       {
         server.Connect();
-        server.CreateDatabase("Shop", new Url(folder));
-        server.ExecuteSqlNonQuery("USE [Shop]\nGO\n" + Server.ItemsTable + "\nINSERT INTO Items (Name) VALUES ('kept')");
         server.DetachDatabase("Shop");
       }
       File.WriteAllText(Path.Combine(folder, "Shop_Log.ldf"), "");

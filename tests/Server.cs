@@ -1,5 +1,7 @@
 using System;
 using System.Data.SqlClient;
+using System.IO;
+using TELTATRO.CoreKit;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,13 +26,26 @@ namespace TELTATRO.SqlKit.Tests
     public static string NewDatabase(string script = ItemsTable)
     {
       string name = "Db" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      CreateDatabase(name, null, script);
+      return name;
+    }
+
+    /// <summary>
+    /// Creates the database in the folder (null: the default data folder) and runs the script in it.
+    /// </summary>
+    public static void CreateDatabase(string name, string folder, string script = ItemsTable)
+    {
       using (var server = new ServerRawSqlWrapper(Name))
       {
         server.Connect();
-        server.CreateDatabase(name, null);
+        server.CreateDatabase(name, folder == null ? null : new Url(folder));
         server.ExecuteSqlNonQuery("USE [" + name + "]\nGO\n" + script);
       }
-      return name;
+    }
+
+    public static string NewFolder()
+    {
+      return Path.Combine(Path.GetTempPath(), "sqlkit-" + Guid.NewGuid().ToString("N"));
     }
 
     public static string ConnectionString(string database)

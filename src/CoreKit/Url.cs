@@ -75,10 +75,5 @@ namespace TELTATRO.CoreKit
     {
       return Directory.Exists(mPath);
     }
-
-    public override string ToString()
-    {
-      return mPath;
-    }
   }
 }

@@ -85,10 +85,10 @@ namespace SqlServerStandIn
         {
           var from = new IPEndPoint(IPAddress.Any, 0);
           var request = udp.Receive(ref from);
-          if (request.Length < 1 || (request[0] != 3 && request[0] != 4))
+          if (request.Length < 1 || request[0] != 4)
             continue;
           string name = Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0');
-          if (request[0] == 4 && !string.Equals(name, Instance, StringComparison.OrdinalIgnoreCase))
+          if (!string.Equals(name, Instance, StringComparison.OrdinalIgnoreCase))
             continue;
           var text = Encoding.ASCII.GetBytes(string.Format("ServerName;{0};InstanceName;{1};IsClustered;No;Version;{2};tcp;{3};;",
             Environment.MachineName, Instance, Version, Port));

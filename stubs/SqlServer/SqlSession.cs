@@ -38,7 +38,7 @@ namespace SqlServerStandIn
   public partial class SqlSession : IDisposable
   {
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
-    static readonly string[] StartWords = { "USE", "CREATE", "ALTER", "DROP", "EXEC", "EXECUTE", "IF", "SELECT", "INSERT", "UPDATE", "DELETE", "BACKUP", "DBCC", "RECONFIGURE", "SET", "PRINT", "BEGIN", "COMMIT", "ROLLBACK", "DECLARE" };
+    static readonly string[] StartWords = { "USE", "CREATE", "ALTER", "DROP", "EXEC", "EXECUTE", "IF", "SELECT", "INSERT", "UPDATE", "DELETE", "BACKUP", "DBCC", "RECONFIGURE", "SET" };
     static long smTransactions;
     SqliteConnection mDb;
     readonly Dictionary<string, string> mAttached = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -47,7 +47,6 @@ namespace SqlServerStandIn
     object mLastIdentity = DBNull.Value;
     bool mInTransaction;
     public string Database;
-    public string Login;
     public long TransactionId;
 
     public static SqliteConnection OpenFile(string path)
@@ -67,11 +66,10 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       return connection;
     }
 
-    public void Use(string name)
+    public void Use(string database)
     {
+      var name = DatabaseNamed(database);
       var path = Catalog.PathOf(name);
-      if (path == null)
-        throw new SqlError(911, 16, string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", name));
       if (mDb != null)
         mDb.Dispose();
       mInTransaction = false;
@@ -95,31 +93,22 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
     public void Begin()
     {
       TransactionId = ++smTransactions;
-      Exec("BEGIN");
+      Rows("BEGIN");
       mInTransaction = true;
     }
 
     public void Commit()
     {
       if (mInTransaction)
-        Exec("COMMIT");
+        Rows("COMMIT");
       mInTransaction = false;
     }
 
     public void Rollback()
     {
       if (mInTransaction)
-        Exec("ROLLBACK");
+        Rows("ROLLBACK");
       mInTransaction = false;
-    }
-
-    void Exec(string sql)
-    {
-      using (var cmd = mDb.CreateCommand())
-      {
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
-      }
     }
 
     public void Dispose()
@@ -292,22 +281,15 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
           i++;
           stmt.Condition = new List<Tok>();
           int depth = 0;
-          while (i < toks.Count && !(depth == 0 && (toks[i].Is("BEGIN") || (stmt.Condition.Count > 0 && StartsStatement(toks[i], stmt)))))
+          while (i < toks.Count && !(depth == 0 && toks[i].Is("BEGIN")))
           {
             depth += toks[i].IsSymbol("(") ? 1 : toks[i].IsSymbol(")") ? -1 : 0;
             stmt.Condition.Add(toks[i++]);
           }
-          if (i < toks.Count && toks[i].Is("BEGIN"))
-          {
-            i++;
-            stmt.Body = Parse(toks, ref i, true);
-          }
-          else
-          {
-            int one = i;
-            stmt.Body = Parse(toks.GetRange(0, NextStatement(toks, i, inBlock)), ref one, false);
-            i = one;
-          }
+          if (i >= toks.Count || !toks[i].Is("BEGIN"))
+            throw new SqlError(156, 15, "Incorrect syntax: IF takes its statements between BEGIN and END here.");
+          i++;
+          stmt.Body = Parse(toks, ref i, true);
         }
         else
         {
@@ -377,15 +359,14 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       return i < t.Count ? t[i].Text.ToUpperInvariant() : "";
     }
 
-    string DatabaseNamed(string name, int error = 911)
+    /// <summary>
+    /// The catalog's name of a database given by name or file path; an unknown one is the error given.
+    /// </summary>
+    string DatabaseNamed(string name, int error = 911, string message = "Database '{0}' does not exist. Make sure that the name is entered correctly.")
     {
       var known = Catalog.NameOf(name);
       if (known == null)
-        throw new SqlError(error, 16, error == 3701
-          ? string.Format("Cannot drop the database '{0}', because it does not exist or you do not have permission.", name)
-          : error == 5011
-          ? string.Format("User does not have permission to alter database '{0}', the database does not exist, or the database is not in a state that allows access checks.", name)
-          : string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", name));
+        throw new SqlError(error, 16, string.Format(message, name));
       return known;
     }
 
@@ -395,7 +376,7 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       if (first == "USE")
       {
         string old = Database;
-        Use(DatabaseNamed(t[1].Text));
+        Use(t[1].Text);
         mOut.EnvChange(1, Database, old);
         Done(false, 0, 0);
       }
@@ -420,14 +401,14 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       }
       else if (first == "DROP" && second == "DATABASE")
       {
-        var name = DatabaseNamed(t[2].Text, 3701);
+        var name = DatabaseNamed(t[2].Text, 3701, "Cannot drop the database '{0}', because it does not exist or you do not have permission.");
         var path = Catalog.PathOf(name);
         if (string.Equals(name, Database, StringComparison.OrdinalIgnoreCase))
           Use("master");
         string alias;
         if (mAttached.TryGetValue(name, out alias))
         {
-          Exec("DETACH DATABASE " + alias);
+          Rows("DETACH DATABASE " + alias);
           mAttached.Remove(name);
         }
         Catalog.Remove(name);
@@ -443,7 +424,7 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       }
       else if (first == "ALTER" && second == "DATABASE")
       {
-        DatabaseNamed(t[2].Text, 5011);
+        DatabaseNamed(t[2].Text, 5011, "User does not have permission to alter database '{0}', the database does not exist, or the database is not in a state that allows access checks.");
         Done(false, 0, 0);
       }
       else if (first == "EXEC" || first == "EXECUTE" || first.StartsWith("SP_"))
@@ -455,20 +436,7 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       }
       else if (first == "BACKUP")
         Backup(t);
-      else if (first == "BEGIN" && (second == "TRAN" || second == "TRANSACTION"))
-      {
-        Begin();
-        Done(false, 0, 0);
-      }
-      else if (first == "COMMIT" || first == "ROLLBACK")
-      {
-        if (first == "COMMIT")
-          Commit();
-        else
-          Rollback();
-        Done(false, 0, 0);
-      }
-      else if (first == "DBCC" || first == "SET" || first == "PRINT")
+      else if (first == "DBCC" || first == "SET")
         Done(false, 0, 0);
       else if (first == "SELECT" && t.Count == 2 && t[1].Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
       {
@@ -484,14 +452,12 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
       string name = t[2].Text;
       int file = t.FindIndex(x => x.Is("FILENAME"));
       string path = Catalog.Normalize(file > 0 ? (string)Value(t[file + 2]) : Path.Combine(Program.DataFolder, name + ".mdf"));
-      if (Catalog.NameOf(name) != null)
-        throw new SqlError(1801, 16, string.Format("Database '{0}' already exists. Choose a different database name.", name));
       if (!Directory.Exists(Path.GetDirectoryName(path)))
         throw new SqlError(5133, 16, string.Format("Directory lookup for the file \"{0}\" failed with the operating system error 3(The system cannot find the path specified.).", path));
       if (File.Exists(path))
         throw new SqlError(5170, 16, string.Format("Cannot create file '{0}' because it already exists. Change the file path or the file name, and retry the operation.", path));
-      OpenFile(path).Dispose();
       Catalog.Add(name, path);
+      OpenFile(path).Dispose();
       Done(false, 0, 0);
     }
 
@@ -528,8 +494,8 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
           break;
         case "sp_configure":
           var option = arg(0) ?? "";
-          var found = Catalog.Run("SELECT name, minimum, maximum, config_value, run_value FROM __config WHERE name LIKE @n || '%' ORDER BY name", "@n", option);
-          if (found.Count == 0 || (args.Count > 1 && found.Count > 1 && !found.Any(r => ((string)r[0]).Equals(option, StringComparison.OrdinalIgnoreCase))))
+          var found = Catalog.Run("SELECT name, minimum, maximum, config_value, run_value FROM __config WHERE name = @n", "@n", option);
+          if (found.Count == 0)
             throw new SqlError(15123, 16, string.Format("The configuration option '{0}' does not exist, or it may be an advanced option.", option));
           if (args.Count > 1)
           {

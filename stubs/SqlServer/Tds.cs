@@ -43,11 +43,10 @@ namespace SqlServerStandIn
       mOut = new BinaryWriter(mBuffer, Encoding.Unicode);
     }
 
-    void BVarChar(string s)
+    static void BVarChar(BinaryWriter w, string s)
     {
-      s = s ?? "";
-      mOut.Write((byte)s.Length);
-      mOut.Write(Encoding.Unicode.GetBytes(s));
+      w.Write((byte)s.Length);
+      w.Write(Encoding.Unicode.GetBytes(s));
     }
 
     void Token(byte token, Action<BinaryWriter> body)
@@ -76,11 +75,8 @@ namespace SqlServerStandIn
       Token(0xE3, w =>
       {
         w.Write(type);
-        foreach (var s in new[] { newValue, oldValue })
-        {
-          w.Write((byte)s.Length);
-          w.Write(Encoding.Unicode.GetBytes(s));
-        }
+        BVarChar(w, newValue);
+        BVarChar(w, oldValue);
       });
     }
 
@@ -90,13 +86,16 @@ namespace SqlServerStandIn
       {
         w.Write((byte)1);
         w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-        var name = "Microsoft SQL Server";
-        w.Write((byte)name.Length);
-        w.Write(Encoding.Unicode.GetBytes(name));
+        BVarChar(w, "Microsoft SQL Server");
         var v = Program.Version.Split('.');
         int build = v.Length > 2 ? int.Parse(v[2]) : 0;
         w.Write(new[] { byte.Parse(v[0]), byte.Parse(v[1]), (byte)(build >> 8), (byte)build });
       });
+    }
+
+    public void Bytes(byte[] bytes)
+    {
+      mOut.Write(bytes);
     }
 
     public void Sspi(byte[] token)
@@ -115,11 +114,8 @@ namespace SqlServerStandIn
         w.Write(e.Class);
         w.Write((ushort)e.Message.Length);
         w.Write(Encoding.Unicode.GetBytes(e.Message));
-        foreach (var s in new[] { Environment.MachineName + "\\" + Program.Instance, "" })
-        {
-          w.Write((byte)s.Length);
-          w.Write(Encoding.Unicode.GetBytes(s));
-        }
+        BVarChar(w, Environment.MachineName + "\\" + Program.Instance);
+        BVarChar(w, "");
         w.Write(1);
       });
     }
@@ -185,7 +181,7 @@ namespace SqlServerStandIn
           case ColType.Binary: mOut.Write((byte)0xA5); mOut.Write(max[i] ? (ushort)0xFFFF : (ushort)8000); break;
           default: mOut.Write((byte)0xE7); mOut.Write(max[i] ? (ushort)0xFFFF : (ushort)8000); mOut.Write(Collation); break;
         }
-        BVarChar(names[i]);
+        BVarChar(mOut, names[i]);
       }
       foreach (var row in rows)
       {
@@ -304,7 +300,7 @@ namespace SqlServerStandIn
             mSql.Reset(mLoginDatabase);
           switch (type)
           {
-            case 0x12: PreLogin(); continue;
+            case 0x12: PreLogin(w); break;
             case 0x10: Login7(payload, w); break;
             case 0x11: Authenticate(payload, w); break;
             case 0x01: Batch(payload, w); break;
@@ -340,7 +336,8 @@ namespace SqlServerStandIn
         if (!ReadFully(header))
           return null;
         type = header[0];
-        mReset = message.Length == 0 ? (header[1] & 0x08) != 0 : mReset;
+        if (message.Length == 0)
+          mReset = (header[1] & 0x08) != 0;
         var body = new byte[((header[2] << 8) | header[3]) - 8];
         if (!ReadFully(body))
           return null;
@@ -363,7 +360,10 @@ namespace SqlServerStandIn
       return true;
     }
 
-    void PreLogin()
+    /// <summary>
+    /// Answers PRELOGIN: version, no encryption, no MARS.
+    /// </summary>
+    void PreLogin(TokenWriter w)
     {
       var data = new byte[] { 10, 50, 0x06, 0x40, 0, 0, 0x02, 0x00, 0, 0, 0, 0, 0x00 };
       var options = new byte[] { 0, 6, 1, 1, 2, 1, 3, 4, 4, 1 };
@@ -376,11 +376,7 @@ namespace SqlServerStandIn
       }
       body.WriteByte(0xFF);
       body.Write(data, 0, data.Length);
-      var bytes = body.ToArray();
-      var header = new byte[] { 0x04, 1, (byte)((bytes.Length + 8) >> 8), (byte)(bytes.Length + 8), 0, 0, 1, 0 };
-      mStream.Write(header, 0, 8);
-      mStream.Write(bytes, 0, bytes.Length);
-      mStream.Flush();
+      w.Bytes(body.ToArray());
     }
 
     static string Field(byte[] p, int at, bool password = false)
@@ -415,19 +411,15 @@ namespace SqlServerStandIn
         LoginFailed(w, new SqlError(18456, 14, string.Format("Login failed for user '{0}'.", user)));
         return;
       }
-      CompleteLogin(user, w);
+      CompleteLogin(w);
     }
 
     void Authenticate(byte[] p, TokenWriter w)
     {
-      var at = Ntlm.Find(p, 0, p.Length);
-      if (at == null)
-      {
+      if (Ntlm.Find(p, 0, p.Length) == null)
         LoginFailed(w, new SqlError(18452, 14, "Login failed. The login is from an untrusted domain and cannot be used with Windows authentication."));
-        return;
-      }
-      Func<int, string> text = field => Encoding.Unicode.GetString(p, at.Value + (int)BitConverter.ToUInt32(p, at.Value + field + 4), BitConverter.ToUInt16(p, at.Value + field));
-      CompleteLogin(text(28) + "\\" + text(36), w);
+      else
+        CompleteLogin(w);
     }
 
     void LoginFailed(TokenWriter w, SqlError error)
@@ -436,7 +428,7 @@ namespace SqlServerStandIn
       w.Final(true);
     }
 
-    void CompleteLogin(string login, TokenWriter w)
+    void CompleteLogin(TokenWriter w)
     {
       try
       {
@@ -448,7 +440,6 @@ namespace SqlServerStandIn
         var name = Catalog.NameOf(database);
         if (name == null)
           throw new SqlError(4060, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database));
-        mSql.Login = login;
         mSql.Use(name);
         mLoginDatabase = name;
       }
@@ -510,15 +501,6 @@ namespace SqlServerStandIn
       byte type = r.ReadByte();
       switch (type)
       {
-        case 0x1F: return DBNull.Value;
-        case 0x30: return r.ReadByte();
-        case 0x34: return r.ReadInt16();
-        case 0x38: return r.ReadInt32();
-        case 0x7F: return r.ReadInt64();
-        case 0x32: return r.ReadByte() != 0;
-        case 0x3E: return r.ReadDouble();
-        case 0x3B: return (double)r.ReadSingle();
-        case 0x3D: return DateTimeValue(r, 8);
         case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24: case 0x6E:
           {
             r.ReadByte();

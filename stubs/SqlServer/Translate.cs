@@ -12,7 +12,7 @@ namespace SqlServerStandIn
 {
   public partial class SqlSession
   {
-    static readonly string[] SystemTables = { "sysobjects", "syslogins", "sysusers", "sysdatabases" };
+    static readonly string[] SystemTables = { "sysobjects", "syslogins", "sysusers" };
 
     void Generic(List<Tok> t)
     {
@@ -29,8 +29,7 @@ namespace SqlServerStandIn
       }
       if (first == "INSERT")
       {
-        int name = t[1].Is("INTO") ? 2 : 1;
-        var table = t[name + 1 < t.Count && t[name + 1].IsSymbol(".") ? t.FindLastIndex(name + 4 < t.Count ? name + 4 : t.Count - 1, x => x.IsSymbol(".")) + 1 : name].Text;
+        var table = t[t.FindIndex(1, x => x.IsSymbol("(") || x.Is("VALUES") || x.Is("SELECT")) - 1].Text;
         mLastIdentity = Rows("SELECT 1 FROM sqlite_master WHERE name = @t AND sql LIKE '%AUTOINCREMENT%'", "@t", table).Count > 0
           ? Rows("SELECT last_insert_rowid()")[0][0] : DBNull.Value;
       }
@@ -46,7 +45,7 @@ namespace SqlServerStandIn
       using (var cmd = mDb.CreateCommand())
       {
         cmd.CommandText = sql;
-        foreach (var name in source.Where(x => x.Kind == 'p' && !x.Text.StartsWith("@@")).Select(x => x.Text).Distinct())
+        foreach (var name in source.Where(x => x.Kind == 'p').Select(x => x.Text).Distinct())
           cmd.Parameters.Add(new SqliteParameter(name, ToSqlite(Value(new Tok { Kind = 'p', Text = name }))));
         using (var reader = cmd.ExecuteReader())
         {
@@ -207,6 +206,8 @@ namespace SqlServerStandIn
           if (i + 1 < t.Count && t[i + 1].IsSymbol("("))
             while (!t[i].IsSymbol(")"))
               i++;
+          if (i + 2 < t.Count && t[i + 1].Is("PRIMARY") && t[i + 2].Is("KEY"))
+            i += 2;
           int type = columnStart + 1;
           int typeEnd = type + 1;
           if (typeEnd < result.Count && result[typeEnd].IsSymbol("("))
@@ -215,15 +216,6 @@ namespace SqlServerStandIn
           result.Insert(type, new Tok { Kind = 'w', Text = "INTEGER PRIMARY KEY AUTOINCREMENT" });
           continue;
         }
-        if (x.Is("CLUSTERED") || x.Is("NONCLUSTERED"))
-          continue;
-        if (x.Is("KEY") && result.Count > 1 && result[result.Count - 1].Is("PRIMARY") && result.Skip(columnStart).Any(y => y.Text.StartsWith("INTEGER PRIMARY")))
-        {
-          result.RemoveAt(result.Count - 1);
-          continue;
-        }
-        if (depth == 0 && x.Is("ON") && i + 1 < t.Count && t[i + 1].Text.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase))
-          break;
         result.Add(x);
       }
       return result;
@@ -249,7 +241,7 @@ namespace SqlServerStandIn
             limit = t[++i].Text;
           continue;
         }
-        if ((x.Kind == 'w' || x.Kind == 'q') && i + 1 < t.Count && t[i + 1].IsSymbol("(") && x.Kind == 'w')
+        if (x.Kind == 'w' && i + 1 < t.Count && t[i + 1].IsSymbol("("))
         {
           int close = Close(t, i + 1);
           text = Function(x.Text.ToUpperInvariant(), x.Text, Arguments(t, i + 2, close));
@@ -275,16 +267,9 @@ namespace SqlServerStandIn
               break;
           }
           text = Name(parts);
-          if (i + 1 < t.Count && t[i + 1].IsSymbol(".") && i + 2 < t.Count && t[i + 2].IsSymbol("*"))
-          {
-            text += ".*";
-            i += 2;
-          }
         }
         else if (x.Kind == 's')
-          text = "'" + x.Text.Replace("'", "''") + "'";
-        else if (x.Kind == 'p' && x.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
-          text = mLastIdentity is DBNull ? "NULL" : Convert.ToString(mLastIdentity, Invariant);
+          text = Literal(x.Text);
         else
           text = x.Text;
         if (sb.Length > 0 && !(x.Kind == 'o' && (x.Text == "," || x.Text == ")" || x.Text == ".")))
@@ -342,25 +327,15 @@ namespace SqlServerStandIn
       {
         case "SERVERPROPERTY":
           string property = args[0].Trim('\'').ToLowerInvariant();
-          return Literal(property == "edition" ? Program.Edition : property == "productversion" ? Program.Version
-            : property == "machinename" ? Environment.MachineName : property == "instancename" ? Program.Instance
-            : property == "servername" ? Environment.MachineName + "\\" + Program.Instance : null);
+          return Literal(property == "edition" ? Program.Edition : property == "productversion" ? Program.Version : null);
         case "FULLTEXTSERVICEPROPERTY":
           return "0";
         case "CHARINDEX":
           return "instr(" + args[1] + ", " + args[0] + ")";
         case "DB_ID":
           return "(SELECT rowid FROM " + Alias("master") + ".__databases WHERE name = (" + args[0] + "))";
-        case "DB_NAME":
-          return Literal(Database);
         case "IS_ROLEMEMBER":
-          return "(SELECT COUNT(*) FROM main.__role_members WHERE role = (" + args[0] + ") AND member = (" + (args.Count > 1 ? args[1] : Literal(Login)) + "))";
-        case "GETDATE":
-          return "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";
-        case "LEN":
-          return "length(" + args[0] + ")";
-        case "ISNULL":
-          return "ifnull(" + string.Join(", ", args) + ")";
+          return "(SELECT COUNT(*) FROM main.__role_members WHERE role = (" + args[0] + ") AND member = (" + args[1] + "))";
         default:
           return name + "(" + string.Join(", ", args.Select(a => a.Equals("MAX", StringComparison.OrdinalIgnoreCase) ? "2147483647" : a)) + ")";
       }
@@ -409,20 +384,14 @@ namespace SqlServerStandIn
       switch (view)
       {
         case "sysobjects":
-        case "objects":
-        case "tables":
-          return "(SELECT name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM "
+          return "(SELECT name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype FROM "
             + Alias(database) + ".sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE '\\_\\_%' ESCAPE '\\' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\')";
         case "syslogins":
-        case "server_principals":
-          return "(SELECT name, name AS loginname FROM " + Alias("master") + ".__logins)";
+          return "(SELECT name FROM " + Alias("master") + ".__logins)";
         case "sysusers":
-          return "(SELECT name, CASE type WHEN 'R' THEN 1 ELSE 0 END AS issqlrole FROM " + Alias(database) + ".__principals)";
+          return "(SELECT name FROM " + Alias(database) + ".__principals)";
         case "database_principals":
           return "(SELECT rowid AS principal_id, name, type FROM " + Alias(database) + ".__principals)";
-        case "sysdatabases":
-        case "databases":
-          return "(SELECT rowid AS database_id, rowid AS dbid, name, path AS filename FROM " + Alias("master") + ".__databases)";
         case "master_files":
           return "(SELECT rowid AS database_id, 1 AS file_id, name, path AS physical_name FROM " + Alias("master") + ".__databases)";
         case "database_files":
