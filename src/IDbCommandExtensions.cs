@@ -16,8 +16,8 @@ namespace TELTATRO.SqlKit
             if (command is DbCommand sqlCommand)
             {
                 // The provider factory is looked up from the command's connection, so the command
-                // must have one set.
-                using (var dataAdapter = DbProviderFactories.GetFactory(sqlCommand.Connection).CreateDataAdapter())
+                // must have one set; a provider without a factory falls back to the reader below.
+                using (var dataAdapter = DbProviderFactories.GetFactory(sqlCommand.Connection)?.CreateDataAdapter())
                 {
                     if (dataAdapter != null)
                     {

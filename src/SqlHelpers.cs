@@ -310,22 +310,15 @@ public class SqlHelpers
                     }
                 }
                 sb.Append(")");
+                // Get the ID of the inserted record: SCOPE_IDENTITY() in the INSERT's own batch
+                // returns the identity value this INSERT generated, not one from a row that a
+                // trigger inserted, and NULL if the table has none; that NULL becomes 0 through
+                // GetValueInt.
+                sb.Append("; SELECT SCOPE_IDENTITY()");
                 insertCmd.CommandText = sb.ToString();
-                insertCmd.ExecuteNonQuery();
-            }
-
-            // Get the ID of the inserted record
-            using (SqlCommand identityCmd = new SqlCommand())
-            {
-                identityCmd.Connection = connection;
-                identityCmd.CommandType = CommandType.Text;
-                // @@IDENTITY is read on the same connection straight after the INSERT. It returns
-                // the last identity value generated in the session, and NULL if the table has
-                // none; that NULL becomes 0 through GetValueInt.
-                identityCmd.CommandText = "SELECT @@IDENTITY";
-                // @@IDENTITY comes back as a decimal (numeric), which is why GetValueInt has a
-                // decimal branch; for example 42M becomes 42.
-                id = GetValueInt(identityCmd.ExecuteScalar(), 0);
+                // SCOPE_IDENTITY() comes back as a decimal (numeric), which is why GetValueInt has
+                // a decimal branch; for example 42M becomes 42.
+                id = GetValueInt(insertCmd.ExecuteScalar(), 0);
             }
         }
 
@@ -381,20 +374,10 @@ public class SqlHelpers
                 }
             }
             sb.Append(")");
+            // Get the ID of the inserted record from the INSERT's own batch.
+            sb.Append("; SELECT SCOPE_IDENTITY()");
             insertCmd.CommandText = sb.ToString();
-            insertCmd.ExecuteNonQuery();
-        }
-
-
-        // Get the ID of the inserted record
-        using (SqlCommand identityCmd = new SqlCommand())
-        {
-            identityCmd.Connection = (SqlConnection)conn;
-            identityCmd.CommandType = CommandType.Text;
-            identityCmd.CommandText = "SELECT @@IDENTITY";
-            // This runs on the caller's connection, which must still be open and must not have run
-            // another identity-producing statement in between.
-            id = GetValueInt(identityCmd.ExecuteScalar(), 0);
+            id = GetValueInt(insertCmd.ExecuteScalar(), 0);
         }
 
         return id;

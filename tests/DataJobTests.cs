@@ -226,6 +226,15 @@ namespace TELTATRO.SqlKit.Tests
       Assert.Equal("Ann", left[0]["Name"]);
       Assert.Equal(DBNull.Value, left[0]["Added"]);
       Assert.Equal(7m, SqlHelpers.SqlSelect(cs, "Items", "Price", "Name = @who", who("Bob"))[0]["Price"]);
+      // The id returned is the inserted row's, not that of a row its trigger inserts elsewhere.
+      Server.Scalar(db, "CREATE TABLE [Log] ([Id] INT IDENTITY(1,1) PRIMARY KEY, [Note] NVARCHAR(20))");
+      Server.Scalar(db, "CREATE TRIGGER [ItemsAdded] ON [Items] AFTER INSERT AS INSERT INTO [Log] ([Note]) VALUES ('added')");
+      Assert.Equal(6, SqlHelpers.SqlInsert(cs, "Items", new Dictionary<string, object> { { "Name", "Fay" } }));
+      using (var connection = new SqlConnection(cs))
+      {
+        connection.Open();
+        Assert.Equal(7, SqlHelpers.SqlInsert(connection, "Items", new Dictionary<string, object> { { "Name", "Gus" } }));
+      }
     }
 
     [Fact]

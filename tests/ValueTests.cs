@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using TELTATRO.SqlKit.Extensions;
@@ -62,22 +64,31 @@ namespace TELTATRO.SqlKit.Tests
     }
 
     /// <summary>
-    /// An IDbCommand that is not a DbCommand; its reader reads the table given.
+    /// A command of the type given (IDbCommand, or a DbCommand whose connection has no provider
+    /// factory); its reader reads the table given.
     /// </summary>
-    class ReaderCommand : RealProxy
+    class ReaderCommand : RealProxy, IRemotingTypeInfo
     {
       readonly DataTable mTable;
 
-      public ReaderCommand(DataTable table)
-        : base(typeof(IDbCommand))
+      public ReaderCommand(Type type, DataTable table)
+        : base(type)
       {
         mTable = table;
+      }
+
+      public string TypeName { get; set; }
+
+      public bool CanCastTo(Type type, object o)
+      {
+        return type.IsAssignableFrom(GetProxiedType());
       }
 
       public override IMessage Invoke(IMessage msg)
       {
         var call = (IMethodCallMessage)msg;
-        object result = call.MethodName == "ExecuteReader" ? mTable.CreateDataReader() : null;
+        object result = call.MethodName.EndsWith("ExecuteReader") ? mTable.CreateDataReader()
+          : call.MethodName == "get_Connection" ? new ReaderCommand(typeof(DbConnection), null).GetTransparentProxy() : null;
         return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
       }
     }
@@ -91,7 +102,7 @@ namespace TELTATRO.SqlKit.Tests
       source.PrimaryKey = new[] { source.Columns["id"] };
       source.Rows.Add(1, "Ann");
       source.Rows.Add(2, null);
-      var command = (IDbCommand)new ReaderCommand(source).GetTransparentProxy();
+      var command = (IDbCommand)new ReaderCommand(typeof(IDbCommand), source).GetTransparentProxy();
       var table = command.ExecuteDataTable("Named");
       Assert.Equal("Named", table.TableName);
       Assert.Equal(2, table.Rows.Count);
@@ -100,6 +111,8 @@ namespace TELTATRO.SqlKit.Tests
       Assert.Equal("Ann", table.Rows[0]["name"]);
       Assert.Equal(DBNull.Value, table.Rows[1]["name"]);
       table.Rows.Add(1, "again");
+      var noFactory = (DbCommand)new ReaderCommand(typeof(DbCommand), source).GetTransparentProxy();
+      Assert.Equal(2, noFactory.ExecuteDataTable().Rows.Count);
     }
 
     [Fact]

@@ -45,6 +45,7 @@ namespace SqlServerStandIn
     Dictionary<string, object> mParameters;
     TokenWriter mOut;
     object mLastIdentity = DBNull.Value;
+    object mScopeIdentity = DBNull.Value;
     bool mInTransaction;
     public string Database;
     public long TransactionId;
@@ -124,6 +125,7 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
     {
       mParameters = parameters;
       mOut = w;
+      mScopeIdentity = DBNull.Value;
       bool failed = false;
       try
       {
@@ -438,9 +440,10 @@ INSERT OR IGNORE INTO __principals VALUES ('dbo', 'S'), ('guest', 'S'), ('public
         Backup(t);
       else if (first == "DBCC" || first == "SET")
         Done(false, 0, 0);
-      else if (first == "SELECT" && t.Count == 2 && t[1].Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
+      else if (first == "SELECT" && ((t.Count == 2 && t[1].Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) || (t.Count == 4 && t[1].Is("SCOPE_IDENTITY"))))
       {
-        mOut.Rows(new[] { "" }, new[] { ColType.Decimal }, new List<object[]> { new[] { mLastIdentity is DBNull ? mLastIdentity : (object)Convert.ToDecimal(mLastIdentity) } });
+        var identity = t.Count == 2 ? mLastIdentity : mScopeIdentity;
+        mOut.Rows(new[] { "" }, new[] { ColType.Decimal }, new List<object[]> { new[] { identity is DBNull ? identity : (object)Convert.ToDecimal(identity) } });
         Done(true, 0xC1, 1);
       }
       else

@@ -1,6 +1,6 @@
 // Part of the SQL Server stand-in: T-SQL queries rewritten for SQLite (names, system views,
-// functions, TOP, IDENTITY), run on the connection's files, and their results typed as SQL Server
-// types them.
+// functions, TOP, IDENTITY, insert triggers), run on the connection's files, and their results
+// typed as SQL Server types them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +19,9 @@ namespace SqlServerStandIn
       string first = Word(t, 0);
       if (first == "CREATE" && Word(t, 1) == "TABLE")
         t = IdentityColumns(t);
+      if (first == "CREATE" && Word(t, 1) == "TRIGGER")
+        t = Trigger(t);
+      var sequences = first == "INSERT" ? Sequences() : null;
       var result = Query(Translate(t), t);
       ushort command = first == "SELECT" ? (ushort)0xC1 : first == "INSERT" ? (ushort)0xC3 : first == "DELETE" ? (ushort)0xC4 : first == "UPDATE" ? (ushort)0xC5 : (ushort)0;
       if (result.Item1 != null)
@@ -30,8 +33,12 @@ namespace SqlServerStandIn
       if (first == "INSERT")
       {
         var table = t[t.FindIndex(1, x => x.IsSymbol("(") || x.Is("VALUES") || x.Is("SELECT")) - 1].Text;
-        mLastIdentity = Rows("SELECT 1 FROM sqlite_master WHERE name = @t AND sql LIKE '%AUTOINCREMENT%'", "@t", table).Count > 0
+        mScopeIdentity = Rows("SELECT 1 FROM sqlite_master WHERE name = @t AND sql LIKE '%AUTOINCREMENT%'", "@t", table).Count > 0
           ? Rows("SELECT last_insert_rowid()")[0][0] : DBNull.Value;
+        // @@IDENTITY also sees the rows that the table's triggers inserted into other identity tables.
+        var trigger = Sequences().FirstOrDefault(s => !s.Key.Equals(table, StringComparison.OrdinalIgnoreCase)
+          && !(sequences.ContainsKey(s.Key) && sequences[s.Key].Equals(s.Value)));
+        mLastIdentity = trigger.Key != null ? trigger.Value : mScopeIdentity;
       }
       Done(command > 0xC1, command, result.Item4);
     }
@@ -175,6 +182,33 @@ namespace SqlServerStandIn
             return ((DateTime)raw).ToString("yyyy-MM-dd HH:mm:ss.fff", Invariant);
           return raw is byte[] ? Encoding.UTF8.GetString((byte[])raw) : Convert.ToString(raw, Invariant);
       }
+    }
+
+    /// <summary>
+    /// The last identity of each identity table in the current database.
+    /// </summary>
+    Dictionary<string, object> Sequences()
+    {
+      if (Rows("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'").Count == 0)
+        return new Dictionary<string, object>();
+      return Rows("SELECT name, seq FROM sqlite_sequence").ToDictionary(r => (string)r[0], r => r[1], StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// CREATE TRIGGER name ON table AFTER INSERT AS statement becomes SQLite's
+    /// CREATE TRIGGER name AFTER INSERT ON table BEGIN statement; END.
+    /// </summary>
+    static List<Tok> Trigger(List<Tok> t)
+    {
+      int on = t.FindIndex(x => x.Is("ON")), body = t.FindIndex(x => x.Is("AS"));
+      var result = t.GetRange(0, on);
+      result.AddRange(t.GetRange(on + 2, body - on - 2));
+      result.AddRange(t.GetRange(on, 2));
+      result.Add(new Tok { Kind = 'w', Text = "BEGIN" });
+      result.AddRange(t.GetRange(body + 1, t.Count - body - 1));
+      result.Add(new Tok { Kind = 'o', Text = ";" });
+      result.Add(new Tok { Kind = 'w', Text = "END" });
+      return result;
     }
 
     /// <summary>
