@@ -186,12 +186,12 @@ namespace TELTATRO.SqlKit
     }
 
     /// <summary>
-    /// The finalizer closes the connection and disposes the transaction, which touches managed
-    /// objects that may already be finalized.
+    /// The finalizer leaves the connection and the transaction alone: they are managed objects
+    /// that may already be finalized.
     /// </summary>
     ~DatabaseWrapper()
     {
-      Dispose(true);
+      Dispose(false);
     }
 
     public DbConnection Connection { get { return mConnection; } }
@@ -333,16 +333,16 @@ namespace TELTATRO.SqlKit
                 
                 // Build the SQL command correctly.
                 string colNames = string.Join(", ", columnNames.Select(col => "[" + col.Replace("]", "]]") + "]"));
-                // Parameter names are the raw column names, so a column name with spaces or
-                // symbols gives an invalid parameter name.
-                string paramNames = string.Join(", ", columnNames.Select(col => "@" + col));
+                // Parameters are named by column position, so any column name gives a valid
+                // parameter name.
+                string paramNames = string.Join(", ", columnNames.Select((col, index) => "@p" + index));
                 command.CommandText = $"INSERT INTO [{tableName}] ({colNames}) VALUES ({paramNames});";
 
                 // Add parameters for each value.
                 foreach (var columnName in columnNames)
                 {
                   var dbParam = command.CreateParameter();
-                  dbParam.ParameterName = "@" + columnName;
+                  dbParam.ParameterName = "@p" + columnNames.IndexOf(columnName);
                   // A DataRow gives DBNull rather than null for empty fields, so the null check
                   // rarely applies.
                   dbParam.Value = row[columnName] ?? DBNull.Value;
@@ -690,6 +690,8 @@ namespace TELTATRO.SqlKit
         return;
       // Setting the flag first keeps repeated or nested calls from closing twice.
       mDisposed = true;
+      if (!disposing)
+        return;
       this.Close();
       if (mTransaction != null)
       {

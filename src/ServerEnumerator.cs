@@ -62,8 +62,9 @@ namespace TELTATRO.SqlKit
     /// </summary>
     public void Run()
     {
-      // Run never clears earlier results, so calling it twice keeps everything from the first call
-      // and may duplicate network entries.
+      // Each Run lists anew, so calling it twice neither keeps nor duplicates earlier results.
+      mServers.Clear();
+      mServerInfos.Clear();
       if (ListFromNetwork)
       {
         // Network entries are added without a duplicate check, unlike local instances added

@@ -193,14 +193,15 @@ namespace TELTATRO.SqlKit
         /// </summary>
         public static readonly string smDummyDatabaseName = "%%%DATABASE_NAME%%%";
         /// <summary>
-        /// {0} is the database name and {1} the data folder without a trailing backslash; for dir
-        /// C:\Data and name Shop the primary file becomes C:\Data\Shop.mdf.
+        /// {0} is the database name inside literals, {2} the same name inside brackets, and {1} the
+        /// data folder without a trailing backslash; for dir C:\Data and name Shop the primary file
+        /// becomes C:\Data\Shop.mdf.
         /// </summary>
         private static readonly string smCreateDatabaseScript =
 @"
 USE [master]
 GO
-CREATE DATABASE [{0}] ON  PRIMARY 
+CREATE DATABASE [{2}] ON  PRIMARY 
 ( NAME = N'{0}', FILENAME = N'{1}\{0}.mdf' , MAXSIZE = UNLIMITED, FILEGROWTH = 1024KB ), 
  FILEGROUP [SECONDARY] 
 ( NAME = N'{0}_Data1', FILENAME = N'{1}\{0}_Data1.ndf' , SIZE = 1024KB , MAXSIZE = UNLIMITED, FILEGROWTH = 1024KB ), 
@@ -213,7 +214,7 @@ EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel=100
 GO
 IF (1 = FULLTEXTSERVICEPROPERTY('IsFullTextInstalled'))
 begin
-EXEC [{0}].[dbo].[sp_fulltext_database] @action = 'enable'
+EXEC [{2}].[dbo].[sp_fulltext_database] @action = 'enable'
 end
 GO
 ";
@@ -516,7 +517,7 @@ GO
             }
 
             string sql = string.Format(smCreateDatabaseScript,
-                QuoteLiteral(QuoteIdentifier(databaseName)), QuoteLiteral(dir));
+                QuoteLiteral(databaseName), QuoteLiteral(dir), QuoteIdentifier(databaseName));
             ExecuteSqlNonQuery(sql);
             // Option failures after the create are swallowed, so the database can exist with
             // server defaults for some settings.

@@ -92,7 +92,7 @@ public class SqlHelpers
     {
         //It can be localhost, (.), or just the machine name
         string machineName = Environment.MachineName;
-        Regex r = new Regex(string.Format("(\\.|{0}(\\.[\\d\\w]+\\.?)*|localhost|127\\.0\\.0\\.1)($|\\\\)", machineName), RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        Regex r = new Regex(string.Format("^(\\.|{0}(\\.[\\d\\w]+\\.?)*|localhost|127\\.0\\.0\\.1)($|\\\\)", machineName), RegexOptions.IgnoreCase | RegexOptions.Compiled);
         return r.Match(serverName).Success;
     }
 
@@ -1368,9 +1368,8 @@ public class SqlHelpers
                         return false;
                     }
 
-                    // This is a second call to Get, so the WMI query runs again rather than
-                    // reusing the collection counted above.
-                    foreach (ManagementObject wmiObj in searcher.Get())
+                    // The collection counted above is enumerated, so the WMI query runs once.
+                    foreach (ManagementObject wmiObj in instances)
                     {
                         // Result is overwritten for each returned object, so the value from the
                         // last SKUNAME object examined decides the outcome for this namespace.
