@@ -30,20 +30,20 @@ namespace TELTATRO.SqlKit
             // literals.
             string dbIdentifier = DatabaseName.Replace("]", "]]");
             string dbLiteral = DatabaseName.Replace("'", "''");
-            StringBuilder qualifier = new StringBuilder();
-            qualifier.AppendFormat(@"BACKUP DATABASE [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Full Database Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10", dbIdentifier, backupFile.ToFileSystemPath().Replace("'", "''"), dbLiteral);
-            qualifier.AppendLine();
+            StringBuilder script = new StringBuilder();
+            script.AppendFormat(@"BACKUP DATABASE [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Full Database Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10", dbIdentifier, backupFile.ToFileSystemPath().Replace("'", "''"), dbLiteral);
+            script.AppendLine();
             // A log backup needs a full backup first and a database not in simple recovery, or the
             // whole batch fails.
-            qualifier.AppendFormat(@"BACKUP LOG [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Transaction Log  Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10", dbIdentifier, logFile.ToFileSystemPath().Replace("'", "''"), dbLiteral);
-            qualifier.AppendLine();
-            qualifier.AppendFormat(@"USE [{0}]", dbIdentifier);
-            qualifier.AppendLine();
+            script.AppendFormat(@"BACKUP LOG [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Transaction Log  Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10", dbIdentifier, logFile.ToFileSystemPath().Replace("'", "''"), dbLiteral);
+            script.AppendLine();
+            script.AppendFormat(@"USE [{0}]", dbIdentifier);
+            script.AppendLine();
             // The log file's logical name is taken to be the backup name followed by _Log; another
             // name makes the shrink fail.
-            qualifier.AppendFormat("DBCC SHRINKFILE (N'{0}_Log' , 0, TRUNCATEONLY)", name.Replace("'", "''"));
+            script.AppendFormat("DBCC SHRINKFILE (N'{0}_Log' , 0, TRUNCATEONLY)", name.Replace("'", "''"));
 
-            string cmdText = qualifier.ToString(); 
+            string cmdText = script.ToString(); 
             SqlConnectionStringBuilder connectionString = new SqlConnectionStringBuilder();
             connectionString.DataSource = ServerName;
             // The connection opens on the database being backed up and always uses Windows login.
