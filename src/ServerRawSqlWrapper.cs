@@ -72,10 +72,10 @@ namespace TELTATRO.SqlKit
 
                 // Reads run_value rather than config_value, so a value set but not yet applied by
                 // RECONFIGURE is not seen here.
-                using (SqlCommand cmdShowAdvanced = mConnection.CreateCommand())
+                using (SqlCommand cmdClrEnabled = mConnection.CreateCommand())
                 {
-                    cmdShowAdvanced.CommandText = "sp_configure 'clr enabled'";
-                    using (SqlDataReader reader = cmdShowAdvanced.ExecuteReader())
+                    cmdClrEnabled.CommandText = "sp_configure 'clr enabled'";
+                    using (SqlDataReader reader = cmdClrEnabled.ExecuteReader())
                     {
                         if (reader.Read())
                         {
@@ -580,7 +580,7 @@ GO
             bool result = false;
             using (SqlCommand cmd = mConnection.CreateCommand())
             {
-                cmd.CommandText = string.Format("SELECT db_id( @name )", name);
+                cmd.CommandText = "SELECT db_id( @name )";
                 SqlParameter parameter = new SqlParameter("@name", name);
                 cmd.Parameters.Add(parameter);
                 // db_id returns NULL for an unknown name, which ExecuteScalar gives back as
@@ -610,7 +610,7 @@ SELECT     1 AS Expr1
 FROM         sys.sysobjects
 WHERE     (name = @name) AND (xtype = 'U')
 ";
-                cmd.CommandText = string.Format(sql, name);
+                cmd.CommandText = sql;
                 SqlParameter parameter = new SqlParameter("@name", name);
                 cmd.Parameters.Add(parameter);
                 // sysobjects is read in the database switched to above; no row yields -1 through
@@ -821,11 +821,11 @@ WHERE name = 'master'
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat(
 @"EXEC [master].[dbo].sp_attach_db @dbname = N'{0}'", QuoteLiteral(dbName));
-            int i_sc = 1;
+            int fileNumber = 1;
             foreach (var s in sc)
             {
             sb.AppendFormat(
-", @filename{0} = N'{1}'", i_sc++, QuoteLiteral(s));               
+", @filename{0} = N'{1}'", fileNumber++, QuoteLiteral(s));               
             }
 
             string script = sb.ToString();
@@ -976,10 +976,10 @@ WHERE name = 'master'
                 serverLocation = SqlServerLocation.Network;
             }
 
-            SqlServerInfo air = new SqlServerInfo(rowName, serverLocation);
-            if (!servers.Contains(air))
+            SqlServerInfo info = new SqlServerInfo(rowName, serverLocation);
+            if (!servers.Contains(info))
             {
-                servers.Add(air);
+                servers.Add(info);
             }
             }
 
@@ -1006,10 +1006,10 @@ WHERE name = 'master'
                                 rowName = System.Environment.MachineName + @"\" + serverName;
                             }
 
-                            SqlServerInfo air = new SqlServerInfo(rowName, SqlServerLocation.Local);
-                            if (!servers.Contains(air))
+                            SqlServerInfo info = new SqlServerInfo(rowName, SqlServerLocation.Local);
+                            if (!servers.Contains(info))
                             {
-                                servers.Add(air);
+                                servers.Add(info);
                             }
 
                         }
