@@ -98,7 +98,7 @@ public class SqlHelpers
 
     public static bool IsSql2000(string server)
     {
-        bool isSql200 = false;
+        bool isSql2000 = false;
 
         SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
         builder.DataSource = server;
@@ -116,12 +116,12 @@ public class SqlHelpers
                 Version serverVersion = new Version(cmd.ExecuteScalar() as string);
                 if (serverVersion.Major == 8)
                 {
-                    isSql200 = true;
+                    isSql2000 = true;
                 }
             }
         }
 
-        return isSql200;
+        return isSql2000;
     }
 
     public static List<Dictionary<string, object>> SqlSelect(string connectionString, string tableName, string columnsToSelect, string whereClause,
@@ -872,7 +872,7 @@ public class SqlHelpers
         }
         else if (value is byte)
         {
-            val = (int)((byte)value);
+            val = (byte)value;
         }
         return val;
     }
@@ -1312,9 +1312,7 @@ public class SqlHelpers
 
     public static bool IsSqlServerExpressAvailable()
     {
-        var result = CheckSqlServerAvailable("Express Edition");
-
-        return result;
+        return CheckSqlServerAvailable("Express Edition");
     }
 
     public static bool IsSqlServerAvailable()
@@ -1351,11 +1349,11 @@ public class SqlHelpers
         return CheckSqlServerWithNamespace(edition, @"\\.\root\Microsoft\SqlServer\ComputerManagement");
     }
 
-    private static bool CheckSqlServerWithNamespace(string edition, string wmins)
+    private static bool CheckSqlServerWithNamespace(string edition, string wmiNamespace)
     {
         bool result = false;
 
-        ManagementScope wScope = new ManagementScope(wmins);
+        ManagementScope wScope = new ManagementScope(wmiNamespace);
         ObjectQuery oQuery = new ObjectQuery("select * from SqlServiceAdvancedProperty where SQLServiceType = 1 and (ServiceName = 'MSSQLServer' OR ServiceName like 'MSSQL$%') and (PropertyName = 'SKUNAME')");
         using (var searcher = new ManagementObjectSearcher(wScope, oQuery))
         {
