@@ -138,10 +138,10 @@ namespace TELTATRO.SqlKit
 	  public DatabaseWrapper(XmlDocument doc)
 	  {
 	    var dbfilename = XmlNodeWrapper.GetAttributeString(doc.DocumentElement, "Database");
-      var mdfUrl = new Url(doc.BaseURI);
+      var docUrl = new Url(doc.BaseURI);
       if (dbfilename != null)
       {
-        mSourceUrl = new Url(mdfUrl.ToFolder(), dbfilename);
+        mSourceUrl = new Url(docUrl.ToFolder(), dbfilename);
         mDatabaseName = mSourceUrl.ToFileSystemPath();
       }
     // The first local instance found is used; with none the constructor throws.
